@@ -103,6 +103,22 @@ internal sealed partial class LinuxUpdateWindow : IDisposable {
 	}
 
 	/// <summary>
+	/// Writes one control line to the helper. The lock keeps it from coming between a start request
+	/// and its reply; with no helper, or one that has exited, the line is dropped.
+	/// </summary>
+	internal void Send(string line) {
+		lock (pipeLock) {
+			if (process is null || process.HasExited) return;
+			try {
+				process.StandardInput.WriteLine(line);
+				process.StandardInput.Flush();
+			} catch (IOException) {
+				// The helper went away after the check; nothing is left to tell.
+			}
+		}
+	}
+
+	/// <summary>
 	/// Only missing or incompatible GTK libraries are caught; the exit code 1 matches a failed
 	/// gtk_init_check.
 	/// </summary>
