@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Velopack;
+using Velopack.Locators;
 using Velopack.Sources;
 
 namespace Gladiator.Launcher;
@@ -22,6 +23,9 @@ internal static class Program
     /// <summary>Where new versions are published.</summary>
     private const string UpdateFeedUrl = "https://games.example/updates/";
 
+    /// <summary>Set, this environment variable points the launcher at another feed.</summary>
+    private const string UpdateFeedUrlVariable = "GLADIATOR_UPDATE_FEED_URL";
+
     /// <summary>The exit code the game uses to ask for a newer version.</summary>
     private const int ExitCodeUpdateRequested = 75;
 
@@ -39,6 +43,10 @@ internal static class Program
         // Must run first: it hands control back to the installer / updater when
         // one of those starts us. It is a no-op on a normal launch.
         VelopackApp.Build().Run();
+        if (args is [LinuxUpdateWindow.HelperArgument])
+        {
+            return LinuxUpdateWindow.RunHelper();
+        }
 
         // Each round tries an update, then runs the game. With MaxUpdateRounds at 2 the game runs
         // at most three times (rounds 0, 1, 2) before the launcher gives up.
@@ -73,11 +81,14 @@ internal static class Program
     /// </summary>
     private static void TryUpdate()
     {
+        using var window = LinuxUpdateWindow.Start()!;
         try
         {
             // Built inside the try so that a failure while constructing it is also logged and
             // skipped.
-            var manager = new UpdateManager(new SimpleWebSource(UpdateFeedUrl), options: null);
+            var feedUrl = Environment.GetEnvironmentVariable(UpdateFeedUrlVariable) ?? UpdateFeedUrl;
+            var manager = new UpdateManager(new SimpleWebSource(feedUrl), options: null,
+                locator: new UpdateProcessLocator(VelopackLocator.Current, window));
 
             // Dev builds and `dotnet run` are not installed by Velopack;
             // self-updating is meaningless there, so just start the game.
@@ -94,7 +105,7 @@ internal static class Program
             }
 
             Console.WriteLine($"Updating to {update.TargetFullRelease.Version}...");
-            manager.DownloadUpdates(update, progress: null);
+            manager.DownloadUpdates(update, progress: percent => window.Send($"download {percent}"));
             // On success this restarts the launcher and does not return, so Main's loop ends here.
             manager.ApplyUpdatesAndRestart(update.TargetFullRelease);
         }
@@ -102,6 +113,7 @@ internal static class Program
         {
             Console.Error.WriteLine($"Update check failed ({e.GetType().Name}: {e.Message}).");
             Console.Error.WriteLine("Starting the installed version instead.");
+            window.ShowError();
         }
     }
 
