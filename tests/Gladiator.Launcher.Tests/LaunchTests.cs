@@ -1,7 +1,7 @@
 namespace Gladiator.Launcher.Tests;
 
 /// <summary>Jobs 1 and 2: the launcher starts the game beside it and hands back its exit code.</summary>
-public class LaunchTests(PublishedLauncher launcher) : IClassFixture<PublishedLauncher>
+public class LaunchTests
 {
     private static (int Code, string Out, string Err) RunLauncher(string dir, string[] args, string gameExit) =>
         PublishedLauncher.Run(Path.Combine(dir, "Gladiator.Launcher"), args,
@@ -10,7 +10,7 @@ public class LaunchTests(PublishedLauncher launcher) : IClassFixture<PublishedLa
     [Fact]
     public void StartsTheGameWithTheLaunchersArgumentsAndHandsBackItsExitCode()
     {
-        var run = RunLauncher(launcher.NewFolder(withGame: true), ["--dev", "two words"], "3");
+        var run = RunLauncher(PublishedLauncher.NewFolder(withGame: true), ["--dev", "two words"], "3");
 
         Assert.Equal(3, run.Code);
         Assert.Contains("Not an installed build — skipping the update check.", run.Out);
@@ -20,7 +20,7 @@ public class LaunchTests(PublishedLauncher launcher) : IClassFixture<PublishedLa
     [Fact]
     public void WithoutTheGameSaysWhereItLookedAndExits1()
     {
-        var dir = launcher.NewFolder(withGame: false);
+        var dir = PublishedLauncher.NewFolder(withGame: false);
 
         var run = RunLauncher(dir, [], "0");
 
@@ -32,7 +32,7 @@ public class LaunchTests(PublishedLauncher launcher) : IClassFixture<PublishedLa
     [Fact]
     public void GivesUpWith75AfterTheThirdOutOfDateRun()
     {
-        var run = RunLauncher(launcher.NewFolder(withGame: true), ["round"], "75");
+        var run = RunLauncher(PublishedLauncher.NewFolder(withGame: true), ["round"], "75");
 
         Assert.Equal(75, run.Code);
         Assert.Equal(3, run.Out.Split('\n').Count(line => line == "round"));
