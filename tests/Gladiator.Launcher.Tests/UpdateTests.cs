@@ -50,7 +50,11 @@ public sealed class Releases : IDisposable
     public void Dispose()
     {
         server.Close();
-        Directory.Delete(Path.Combine("/var/tmp/velopack", appId), recursive: true);
+        var packages = Path.Combine("/var/tmp/velopack", appId);
+        if (Directory.Exists(packages))
+        {
+            Directory.Delete(packages, recursive: true);
+        }
     }
 
     private void Pack(string packDir, string version)

@@ -6,6 +6,8 @@ namespace Gladiator.Launcher.Tests;
 /// <summary>Job 5: the update window helper, driven over its standard input and output.</summary>
 public class UpdateWindowTests
 {
+    private const string LinuxUpdateWindowArgument = "--gladiator-update-window";
+
     private static string StartLine(string executable) => "start " + JsonSerializer.Serialize(
         new { Executable = executable, Arguments = new[] { "5" }, WorkingDirectory = "/" });
 
@@ -21,7 +23,6 @@ public class UpdateWindowTests
         using var helper = Process.Start(startInfo)!;
 
         Assert.Equal("ready", helper.StandardOutput.ReadLine());
-        helper.StandardInput.WriteLine("download 42");
         helper.StandardInput.WriteLine(StartLine("/no/such/updater"));
         Assert.Equal("failed", helper.StandardOutput.ReadLine());
         helper.StandardInput.WriteLine(StartLine("/bin/sleep"));
@@ -40,6 +41,4 @@ public class UpdateWindowTests
         Assert.Equal(1, run.Code);
         Assert.DoesNotContain("ready", run.Out);
     }
-
-    private const string LinuxUpdateWindowArgument = "--gladiator-update-window";
 }
