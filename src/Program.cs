@@ -52,7 +52,7 @@ internal static class Program
         // at most three times (rounds 0, 1, 2) before the launcher gives up.
         for (var round = 0; ; round++)
         {
-            TryUpdate();
+            TryUpdate(args);
 
             var exitCode = RunGame(args);
             if (exitCode != ExitCodeUpdateRequested)
@@ -79,7 +79,7 @@ internal static class Program
     /// success this does not return. Any failure is logged and otherwise
     /// ignored: the installed version can always be launched.
     /// </summary>
-    private static void TryUpdate()
+    private static void TryUpdate(string[] args)
     {
         using var window = LinuxUpdateWindow.Start()!;
         try
@@ -107,7 +107,7 @@ internal static class Program
             Console.WriteLine($"Updating to {update.TargetFullRelease.Version}...");
             manager.DownloadUpdates(update, progress: percent => window.Send($"download {percent}"));
             // On success this restarts the launcher and does not return, so Main's loop ends here.
-            manager.ApplyUpdatesAndRestart(update.TargetFullRelease);
+            manager.ApplyUpdatesAndRestart(update.TargetFullRelease, args);
         }
         catch (Exception e)
         {
