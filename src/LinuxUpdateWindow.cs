@@ -53,11 +53,9 @@ internal sealed partial class LinuxUpdateWindow : IDisposable {
 	/// launching again could start it twice.
 	/// </summary>
 	internal bool StartUpdater(string executable, IEnumerable<string> arguments, string workingDirectory) {
-		Process? process;
 		// The lock keeps a request and its single reply line paired when several threads launch at
 		// once.
 		lock (pipeLock) {
-			process = this.process;
 			if (process is null || process.HasExited) return false;
 
 			var request = JsonSerializer.Serialize(new UpdaterRequest(executable, [.. arguments], workingDirectory));
