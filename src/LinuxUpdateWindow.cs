@@ -20,10 +20,10 @@ internal sealed partial class LinuxUpdateWindow : IDisposable {
 	private LinuxUpdateWindow(Process? process) => this.process = process;
 
 	/// <summary>
-	/// Never returns null in the shown paths; any failure yields a window with no process, whose
+	/// Never returns null; any failure yields a window with no process, whose
 	/// StartUpdater returns false so the default launch is used.
 	/// </summary>
-	internal static LinuxUpdateWindow? Start() {
+	internal static LinuxUpdateWindow Start() {
 		if (!OperatingSystem.IsLinux()) return new LinuxUpdateWindow(null);
 		try {
 			var psi = new ProcessStartInfo(Environment.ProcessPath!) {

@@ -81,7 +81,7 @@ internal static class Program
     /// </summary>
     private static void TryUpdate(string[] args)
     {
-        using var window = LinuxUpdateWindow.Start()!;
+        using var window = LinuxUpdateWindow.Start();
         try
         {
             // Built inside the try so that a failure while constructing it is also logged and
